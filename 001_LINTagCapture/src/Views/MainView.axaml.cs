@@ -1,0 +1,16 @@
+using Avalonia.Controls;
+using LINTag_Capture.Configuration;
+using System.Text.Json;
+
+namespace LINTag_Capture.Views;
+
+public partial class MainView : UserControl
+{
+    /// <summary>
+    /// Only loads the XAML; layout and child controls are declared there.
+    /// </summary>
+    public MainView ()
+    {
+        InitializeComponent();
+    }
+}
