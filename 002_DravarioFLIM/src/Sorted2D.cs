@@ -84,6 +84,7 @@ public partial class Sorted2D<T> where T:IComparable<T>
     public Sorted2D(int[,] counts, T[] values)
     {
         _counts = counts;
+        _offsets = new int[counts.GetLength(0), counts.GetLength(1)];
         _values = values;
         FillOffsetsFromCounts();
     }

@@ -65,8 +65,8 @@ namespace Dravario.FLIM.Bots
             for (int i = 0; i < x.Length; ++i)
             {
                 var bin = binAxis.FindValidBin(x[i], y[i]);
-                // FindValidBin results of zero or less are skipped.
-                if (bin > 0)
+                // FindValidBin gives -1 outside the grid; bin 0 is the first pixel.
+                if (bin >= 0)
                 {
                     ++counts[bin];
                 }

@@ -57,7 +57,7 @@ namespace Dravario.FLIM.Bots
             for (int i = 0; i < x.Length; ++i)
             {
                 var bin = binAxis.FindValidBin(x[i], y[i]);
-                if (bin > 0)
+                if (bin >= 0)
                 {
                     // Decrementing before writing fills each block from its end downward; after
                     // the loop each entry is the block's start, [0, 0, 2] in the example.

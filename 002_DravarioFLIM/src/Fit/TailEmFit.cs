@@ -1,4 +1,3 @@
-using Dravario.Base.Nvc;
 
 namespace Dravario.FLIM.Fit;
 
