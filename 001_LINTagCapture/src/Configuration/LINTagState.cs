@@ -1,5 +1,3 @@
-using LINTag_Capture.Correlation;
-using Dravario.DAQ.PostprocessingRecorder;
 
 namespace LINTag_Capture.Configuration;
 

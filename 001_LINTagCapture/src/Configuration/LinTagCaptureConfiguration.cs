@@ -1,5 +1,4 @@
 using LINTag_Capture.Utils;
-using Dravario.Base.Utils;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

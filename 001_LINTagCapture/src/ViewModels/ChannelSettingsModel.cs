@@ -85,16 +85,16 @@ public partial class ChannelSettingsModel : ObservableObject
     {
         _lastSettings = e;
 
-        ThresholdValue = e.Settings.ThresholdV[Id];
-        Hiz = !e.Settings.NimNttl[Id];
-        EnableRising = !e.Settings.Supress[Id];
+        ThresholdValue = e.Settings.ThresholdV[(uint)Id];
+        Hiz = !e.Settings.NimNttl[(uint)Id];
+        EnableRising = !e.Settings.Supress[(uint)Id];
         // Suppression flags hold rising edges at index Id and falling edges at index Id + 8.
-        EnableFalling = !e.Settings.Supress[Id + 8];
-        OffsetNs = e.Settings.Offset[Id];
-        DeadtimePs = e.Settings.DeadTimePs[Id];
-        ProlongedDeadtime = e.Settings.ProlongedDeadTime[Id];
-        Divider = (int)e.Settings.Divider[Id];
-        StaticCalibration = e.Settings.StaticCalibration[Id];
+        EnableFalling = !e.Settings.Supress[(uint)Id + 8];
+        OffsetNs = e.Settings.Offset[(uint)Id];
+        DeadtimePs = e.Settings.DeadTimePs[(uint)Id];
+        ProlongedDeadtime = e.Settings.ProlongedDeadTime[(uint)Id];
+        Divider = (int)e.Settings.Divider[(uint)Id];
+        StaticCalibration = e.Settings.StaticCalibration[(uint)Id];
         var gate = e.Settings.Gate;
         GateAvailable = gate != null;
         if (gate != null)
@@ -114,7 +114,7 @@ public partial class ChannelSettingsModel : ObservableObject
         // Starts from the last reported settings and flips only this channel's entry, so every
         // other field is sent back as the device reported it.
         var settings = _lastSettings.Settings.Clone();
-        settings.NimNttl[Id] = !settings.NimNttl[Id];
+        settings.NimNttl[(uint)Id] = !settings.NimNttl[(uint)Id];
         _client.Update(settings);
     }
 
@@ -122,7 +122,7 @@ public partial class ChannelSettingsModel : ObservableObject
     public void ToggleEnableRising()
     {
         var settings = _lastSettings.Settings.Clone();
-        settings.Supress[Id] = !settings.Supress[Id];
+        settings.Supress[(uint)Id] = !settings.Supress[(uint)Id];
         _client.Update(settings);
     }
 
@@ -130,7 +130,7 @@ public partial class ChannelSettingsModel : ObservableObject
     public void ToggleEnableFalling()
     {
         var settings = _lastSettings.Settings.Clone();
-        settings.Supress[Id + 8] = !settings.Supress[Id + 8];
+        settings.Supress[(uint)Id + 8] = !settings.Supress[(uint)Id + 8];
         _client.Update(settings);
     }
 
@@ -144,7 +144,7 @@ public partial class ChannelSettingsModel : ObservableObject
         if (newLevel > 2.5)
             return;
         ThresholdValue = newLevel;
-        settings.ThresholdV[Id] = (float)newLevel;
+        settings.ThresholdV[(uint)Id] = (float)newLevel;
         _client.Update(settings);
     }
 
@@ -158,7 +158,7 @@ public partial class ChannelSettingsModel : ObservableObject
         if (newLevel < -2)
             return;
         ThresholdValue = newLevel;
-        settings.ThresholdV[Id] = (float)newLevel;
+        settings.ThresholdV[(uint)Id] = (float)newLevel;
         _client.Update(settings);
     }
 
@@ -175,7 +175,7 @@ public partial class ChannelSettingsModel : ObservableObject
 
         ThresholdValue = newVoltage;
         var settings = new Settings();
-        settings.ThresholdV[Id] = (float)newVoltage;
+        settings.ThresholdV[(uint)Id] = (float)newVoltage;
         _client.Update(settings);
     }
 
@@ -188,7 +188,7 @@ public partial class ChannelSettingsModel : ObservableObject
         if (newOffset > 100000)
             return;
         OffsetNs = newOffset;
-        settings.Offset[Id] = (float)newOffset;
+        settings.Offset[(uint)Id] = (float)newOffset;
         _client.Update(settings);
     }
 
@@ -200,7 +200,7 @@ public partial class ChannelSettingsModel : ObservableObject
         if (newOffset < -100000)
             return;
         OffsetNs = newOffset;
-        settings.Offset[Id] = (float)newOffset;
+        settings.Offset[(uint)Id] = (float)newOffset;
         _client.Update(settings);
     }
 
@@ -218,7 +218,7 @@ public partial class ChannelSettingsModel : ObservableObject
 
         OffsetNs = newOffset;
         var settings = new Settings();
-        settings.Offset[Id] = (float)newOffset;
+        settings.Offset[(uint)Id] = (float)newOffset;
         _client.Update(settings);
     }
 
@@ -231,7 +231,7 @@ public partial class ChannelSettingsModel : ObservableObject
         if (newDeadtime > 100000)
             return;
         DeadtimePs = newDeadtime;
-        settings.DeadTimePs[Id] = newDeadtime;
+        settings.DeadTimePs[(uint)Id] = newDeadtime;
         _client.Update(settings);
     }
 
@@ -242,7 +242,7 @@ public partial class ChannelSettingsModel : ObservableObject
         // Clamps at zero, because subtracting 100 from a smaller uint would wrap to a huge value.
         var newDeadtime = (uint)(DeadtimePs >= 100 ? DeadtimePs - 100 : 0);
         DeadtimePs = newDeadtime;
-        settings.DeadTimePs[Id] = newDeadtime;
+        settings.DeadTimePs[(uint)Id] = newDeadtime;
         _client.Update(settings);
     }
 
@@ -259,7 +259,7 @@ public partial class ChannelSettingsModel : ObservableObject
 
         DeadtimePs = newDeadtime;
         var settings = new Settings();
-        settings.DeadTimePs[Id] = newDeadtime;
+        settings.DeadTimePs[(uint)Id] = newDeadtime;
         _client.Update(settings);
     }
 
@@ -267,7 +267,7 @@ public partial class ChannelSettingsModel : ObservableObject
     public void ToggleProlongedDeadtime()
     {
         var settings = _lastSettings.Settings.Clone();
-        settings.ProlongedDeadTime[Id] = !settings.ProlongedDeadTime[Id];
+        settings.ProlongedDeadTime[(uint)Id] = !settings.ProlongedDeadTime[(uint)Id];
         _client.Update(settings);
     }
 
@@ -293,7 +293,7 @@ public partial class ChannelSettingsModel : ObservableObject
     public void ToggleStaticCalibration()
     {
         var settings = _lastSettings.Settings.Clone();
-        settings.StaticCalibration[Id] = !settings.StaticCalibration[Id];
+        settings.StaticCalibration[(uint)Id] = !settings.StaticCalibration[(uint)Id];
         _client.Update(settings);
     }
 
@@ -306,7 +306,7 @@ public partial class ChannelSettingsModel : ObservableObject
         if(value is < 1 or > 32)
             return;
         var settings = new Settings();
-        settings.Divider[Id] = (uint)value;
+        settings.Divider[(uint)Id] = (uint)value;
         _client.Update(settings);
     }
 }

@@ -8,7 +8,6 @@ using System.Diagnostics.CodeAnalysis;
 using Dravario.DAQ.Enums;
 using Dravario.DAQ.LINTagV1;
 using Grpc.Core;
-using Dravario.UI.Core;
 using Dravario.Proto.DAQ.LINTagV1;
 
 namespace LINTag_Capture.ViewModels;

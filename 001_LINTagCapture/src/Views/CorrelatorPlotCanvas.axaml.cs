@@ -10,7 +10,7 @@ namespace LINTag_Capture.Views
     /// Code-behind for the correlation histogram view; the chart and all its bindings are declared
     /// in the XAML, none here.
     /// </summary>
-    public class CorrelatorPlotCanvas : UserControl
+    public partial class CorrelatorPlotCanvas : UserControl
     {
         public CorrelatorPlotCanvas()
         {

@@ -10,7 +10,7 @@ namespace LINTag_Capture.Views
     /// Code-behind for the count-rate histogram view; the plot and its bindings live entirely in
     /// the XAML.
     /// </summary>
-    public class CpsPlotCanvas : UserControl
+    public partial class CpsPlotCanvas : UserControl
     {
         public CpsPlotCanvas()
         {

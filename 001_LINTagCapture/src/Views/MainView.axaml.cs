@@ -13,4 +13,10 @@ public partial class MainView : UserControl
     {
         InitializeComponent();
     }
+
+    /// <summary>A click on the help picture closes its tooltip.</summary>
+    private void InputElement_OnPointerPressed(object? sender, Avalonia.Input.PointerPressedEventArgs e)
+    {
+        if (Content is Control grid) ToolTip.SetIsOpen(grid, false);
+    }
 }
