@@ -138,7 +138,7 @@ public partial class LINtagDotPhotonsrecorderViewModel : ViewModelBase
     /// <summary>Writes one file and empties the lists; the file number moves on.</summary>
     private void WriteFile(List<ulong> times, List<byte> channels)
     {
-        var number = Dispatcher.UIThread.Invoke(() => FileNumber);
+        var number = FileNumber;
         var path = NumberedPath(FilePath, number);
         var ms = new List<ulong>();
         if (times.Count > 0)

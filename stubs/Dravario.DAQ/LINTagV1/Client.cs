@@ -55,6 +55,12 @@ public class Client : IClient
     private async Task RunControl(GrpcChannel channel, Uri uri, CancellationToken token)
     {
         var device = new LINTagDevice.LINTagDeviceClient(channel);
+        // What was updated while no connection was held goes first, so the first state has it.
+        while (_updates.Reader.TryPeek(out var pending))
+        {
+            await device.UpdateAsync(pending, cancellationToken: token);
+            _updates.Reader.TryRead(out _);
+        }
         using var stream = device.StreamState(new StateRequest(), cancellationToken: token);
         using var session = CancellationTokenSource.CreateLinkedTokenSource(token);
         Task? sender = null;
