@@ -67,11 +67,15 @@ public class SimulatedDevice
         }, token);
     }
 
+    /// <summary>How many updates came in.</summary>
+    public long UpdateCount { get; private set; }
+
     /// <summary>Map entries by key, the gate replaced when given, the clock only when given.</summary>
     public void Update(Settings update)
     {
         lock (_lock)
         {
+            UpdateCount++;
             foreach (var (k, v) in update.ThresholdV) _settings.ThresholdV[k] = v;
             foreach (var (k, v) in update.Offset) _settings.Offset[k] = v;
             foreach (var (k, v) in update.DeadTimePs) _settings.DeadTimePs[k] = v;
