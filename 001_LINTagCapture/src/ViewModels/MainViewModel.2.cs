@@ -576,7 +576,7 @@ public partial class MainViewModel : ViewModelBase
 
         // The chosen file's extension is replaced with ".histogram", whatever extension the picker
         // returned.
-        var rawPath = filePath.Path.AbsolutePath;
+        var rawPath = filePath.Path.LocalPath;
         rawPath = Path.ChangeExtension(rawPath, null);
         rawPath = Path.ChangeExtension(rawPath, ".histogram");
 
@@ -619,8 +619,8 @@ public partial class MainViewModel : ViewModelBase
     [RelayCommand]
     public void SaveHistogram()
     {
-        // A null path is not caught by this check.
-        if (HistogramFilePath == String.Empty)
+        // No file chosen yet: the path is null or empty.
+        if (string.IsNullOrEmpty(HistogramFilePath))
         {
             return;
         }
@@ -671,7 +671,7 @@ public partial class MainViewModel : ViewModelBase
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(CorrelatorTypeIndex))]
     public System.Type _correlatorType;
 
-    private int CorrelatorTypeIndex
+    public int CorrelatorTypeIndex
     {
         get { return CorrelatorType == typeof(StartStopMergeCorrelator) ? 0 : 1; }
     }
@@ -705,9 +705,9 @@ public partial class MainViewModel : ViewModelBase
     [RelayCommand]
     public void DecrementHistogramLength()
     {
-        // HistogramLength is unsigned. Below 5000 the subtraction wraps to a very large value, and
-        // the clip then gives the 1,000,000 ps maximum instead of the minimum.
-        var newHistLength = _clipHistogramLength(_correlator.HistogramLength - 5000);
+        // HistogramLength is unsigned, so below 5000 the step goes to 0 instead of wrapping, and
+        // the clip then gives the 3,000 ps minimum.
+        var newHistLength = _clipHistogramLength(_correlator.HistogramLength > 5000 ? _correlator.HistogramLength - 5000 : 0);
         _correlator.SetHistogramLengthPs(newHistLength);
         HistogramLengthPs = newHistLength;
     }
