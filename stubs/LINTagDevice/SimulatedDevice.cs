@@ -67,6 +67,9 @@ public class SimulatedDevice
         }, token);
     }
 
+    /// <summary>False: a firmware without the reference gate, which reports none and takes none.</summary>
+    public bool HasGate { get; set; } = true;
+
     /// <summary>How many updates came in.</summary>
     public long UpdateCount { get; private set; }
 
@@ -84,7 +87,7 @@ public class SimulatedDevice
             foreach (var (k, v) in update.NimNttl) _settings.NimNttl[k] = v;
             foreach (var (k, v) in update.Supress) _settings.Supress[k] = v;
             foreach (var (k, v) in update.StaticCalibration) _settings.StaticCalibration[k] = v;
-            if (update.Gate != null) _settings.Gate = update.Gate.Clone();
+            if (update.Gate != null && HasGate) _settings.Gate = update.Gate.Clone();
             if (update.HasClockConfig) _settings.ClockConfig = update.ClockConfig;
         }
     }
@@ -125,12 +128,14 @@ public class SimulatedDevice
                 _events[ch] = 0;
             }
             _lastStateMs = nowMs;
-            return new State
+            var state = new State
             {
                 Profile = new Profile { SerialNumber = "LT1-STANDIN-0001" },
                 Telemetry = telemetry,
                 Settings = _settings.Clone(),
             };
+            if (!HasGate) state.Settings.Gate = null;
+            return state;
         }
     }
 

@@ -134,12 +134,21 @@ public partial class AppTests
 
         Session.WaitFor(() => HistogramTotal() > 0);
         Vm.IsCorrelating = false;
-        var path = Path.Combine(Path.GetTempPath(), $"lintag {Guid.NewGuid():N}.histogram");
-        Vm.HistogramFilePath = path;
-        Vm.SaveHistogramCommand.Execute(null);
-        var counts = File.ReadAllText(path).Split(";\n").Select(uint.Parse).ToArray();
-        Assert.Equal(Correlator.Histogram1D.Value, counts);
-        Vm.IsCorrelating = true;
+        try
+        {
+            // What was queued before going offline is still counted.
+            var total = -1L;
+            Session.WaitFor(() => Correlator.DecoderQueueCount + Correlator.CorrelatorQueueCount == 0 && (total, total = HistogramTotal()).Item1 == total);
+            var path = Path.Combine(Path.GetTempPath(), $"lintag {Guid.NewGuid():N}.histogram");
+            Vm.HistogramFilePath = path;
+            Vm.SaveHistogramCommand.Execute(null);
+            var counts = File.ReadAllText(path).Split(";\n").Select(uint.Parse).ToArray();
+            Assert.Equal(Correlator.Histogram1D.Value, counts);
+        }
+        finally
+        {
+            Vm.IsCorrelating = true;
+        }
     }
 
     [AvaloniaFact]
