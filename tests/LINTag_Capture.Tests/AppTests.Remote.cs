@@ -137,7 +137,7 @@ public partial class AppTests
         Assert.Equal(0, counts.TimeS[^1], 9);
         Assert.Equal(8, counts.ChannelCps.Count);
         Assert.Equal(Vm.OnlineStatus.RingBuffer[1].RetrieveData().Length, counts.ChannelCps[1].Cps.Count);
-        Assert.True(counts.ChannelCps[0].Cps[^1] > 5);
+        Assert.InRange(counts.ChannelCps[0].Cps[^1], 5_000u, 100_000u);
 
         await remote.GetCountsAsync(new LINTagCountsRequest { ClearAfter = true });
         Assert.True(Vm.OnlineStatus.RingBuffer[0].RetrieveData().Count(v => v > 0) < 100);

@@ -30,7 +30,7 @@ public partial class AppTests
         Assert.Equal("Serial: LT1-STANDIN-0001", Vm.DeviceSerial);
         Assert.StartsWith("FPGA Temperature: 4", Vm.DeviceTemp);
         Session.WaitFor(() => Vm.PlotItems.Count > 0);
-        Assert.Contains(Vm.OnlineStatus.RingBuffer[0].RetrieveData(), v => v > 10);
+        Assert.Contains(Vm.OnlineStatus.RingBuffer[0].RetrieveData(), v => v > 5000);
 
         // The configured channel settings reached the device and came back in its state.
         Session.WaitFor(() => Vm.LastDeviceState.Settings?.ThresholdV[2] == -0.25f);

@@ -1,5 +1,5 @@
 // Stand-in for the maker's rate history: one ring buffer a channel of the last 1500 reported rates
-// (60 s at the device's 25 states a second).
+// in counts per second (60 s at the device's 25 states a second; the device reports events per ms).
 using Dravario.Proto.DAQ.LINTagV1;
 
 namespace Dravario.DAQ.LINTagV1;
@@ -13,7 +13,7 @@ public class LINTagV1OnlineStatus
     public void PushStatus(object? sender, State state)
     {
         for (uint ch = 0; ch < RingBuffer.Length; ch++)
-            RingBuffer[ch].Push(state.Telemetry?.Cps.GetValueOrDefault(ch) ?? 0);
+            RingBuffer[ch].Push(1000 * (state.Telemetry?.Cps.GetValueOrDefault(ch) ?? 0));
     }
 
     public void ClearBuffers()
