@@ -68,6 +68,39 @@ public partial class AppTests
         Assert.False(recorder.IsOverflow);
     }
 
+    [AvaloniaFact]
+    public void Ba_RecordingChunksNumbersFilesAndStopsWhenTheLinkIsLost()
+    {
+        var recorder = Ioc.Default.GetRequiredService<LINtagDotPhotonsrecorderViewModel>();
+        var path = Path.Combine(Path.GetTempPath(), $"lintag-{Guid.NewGuid():N}");
+        recorder.FilePath = path;
+        recorder.FileNumber = 7;
+        recorder.ChunkTime = 1;
+        recorder.ChunkRecord = true;
+        Session.WaitFor(() => recorder.CanStartRecording);
+        recorder.IsRecording = true;
+        Session.WaitFor(() => recorder.FileNumber == 9, 5000);
+
+        // A lost link ends the recording, unless it is to recover.
+        var uri = Vm.DeviceUri;
+        Vm.DeviceUri = $"http://127.0.0.2:{Session.DevicePort}";
+        Session.WaitFor(() => !recorder.IsRecording);
+        Assert.True(File.Exists(path + "_0007.photons") && File.Exists(path + "_0008.photons") && File.Exists(path + "_0009.photons"));
+        Vm.DeviceUri = uri;
+        Session.WaitFor(() => recorder.CanStartRecording);
+        recorder.ChunkRecord = false;
+        recorder.RecoverAfterConnectionLoss = true;
+        recorder.IsRecording = true;
+        Vm.DeviceUri = $"http://127.0.0.2:{Session.DevicePort}";
+        Session.WaitFor(() => Vm.DeviceState == TdcDeviceState.Disconnected);
+        Assert.True(recorder.IsRecording);
+        Vm.DeviceUri = uri;
+        Session.WaitFor(() => Vm.DeviceState == TdcDeviceState.Connected);
+        recorder.IsRecording = false;
+        recorder.RecoverAfterConnectionLoss = false;
+        recorder.FileNumber = null;
+    }
+
     /// <summary>Ends the program's dispatcher, so it runs last.</summary>
     [AvaloniaFact]
     public void Zz_UnreadableConfigurationShowsAnErrorAndEnds()
