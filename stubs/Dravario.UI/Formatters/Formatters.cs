@@ -7,7 +7,7 @@ namespace Dravario.UI.Formatters;
 
 public static class TypeDoubleSIUnitFormatter
 {
-    private static readonly Dictionary<string, double> Prefixes = new()
+    internal static readonly Dictionary<string, double> Prefixes = new()
     {
         [""] = 1, ["p"] = 1e-12, ["n"] = 1e-9, ["u"] = 1e-6, ["µ"] = 1e-6, ["m"] = 1e-3, ["k"] = 1e3, ["M"] = 1e6, ["G"] = 1e9,
     };

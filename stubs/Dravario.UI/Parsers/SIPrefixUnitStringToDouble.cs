@@ -6,11 +6,6 @@ namespace Dravario.UI.Parsers;
 
 public static partial class SIPrefixUnitStringToDouble
 {
-    private static readonly Dictionary<string, double> Prefixes = new()
-    {
-        [""] = 1, ["p"] = 1e-12, ["n"] = 1e-9, ["u"] = 1e-6, ["µ"] = 1e-6, ["m"] = 1e-3, ["k"] = 1e3, ["M"] = 1e6, ["G"] = 1e9,
-    };
-
     [GeneratedRegex(@"^\s*([-+]?(?:\d+[.,]?\d*|[.,]\d+)(?:[eE][-+]?\d+)?)\s*([pnuµmkMG]?)\s*([A-Za-z]*)\s*$")]
     private static partial Regex Pattern();
 
@@ -28,6 +23,6 @@ public static partial class SIPrefixUnitStringToDouble
         if (unit != "" && typedUnit != "" && typedUnit != unit)
             throw new FormatException($"'{text}' is not in {unit}");
         var number = double.Parse(match.Groups[1].Value.Replace(',', '.'), CultureInfo.InvariantCulture);
-        return number * Prefixes[prefix];
+        return number * Formatters.TypeDoubleSIUnitFormatter.Prefixes[prefix];
     }
 }
