@@ -29,20 +29,18 @@ public class LINTagV1OnlineCorrelator
     private readonly PriorityQueue<(long time, bool start, bool stop), long> _pending = new();
     private MergeCorrelator _merge = new StartStopMergeCorrelator();
     private uint[] _slice = [];
-    private long _streamTimePs;
     private long _rawDrops, _unitDrops, _decodedTags, _correlationTags, _correlatedUnits, _committedSlices;
     private long _decoderWaitMs, _correlatorWaitMs, _lastCommitMs;
 
     public LINTagV1OnlineCorrelator(IClient client)
     {
         client.DataReceived += (_, pack) => Enqueue(pack);
-        Histogram1D = new Histogram1D(0);
         Rebuild();
         new Thread(DecodeLoop) { IsBackground = true, Name = "correlator decode" }.Start();
         new Thread(CorrelateLoop) { IsBackground = true, Name = "correlator" }.Start();
     }
 
-    public Histogram1D Histogram1D { get; private set; }
+    public Histogram1D Histogram1D { get; private set; } = null!;
 
     /// <summary>Bin centres in ns.</summary>
     public double[] XAxis { get; private set; } = [];
@@ -218,8 +216,7 @@ public class LINTagV1OnlineCorrelator
             if (start) _pending.Enqueue((time, true, false), time);
             if (stop) _pending.Enqueue((time + offset, false, true), time + offset);
         }
-        _streamTimePs = unit[^1] >> 2;
-        var watermark = _streamTimePs + Math.Min(0, offset);
+        var watermark = (unit[^1] >> 2) + Math.Min(0, offset);
 
         _differences.Clear();
         while (_pending.TryPeek(out var e, out var t) && t <= watermark)
