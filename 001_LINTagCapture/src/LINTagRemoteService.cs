@@ -91,7 +91,7 @@ namespace LINTag_Capture
                     }
                     if (ch.HasOffsetNs)
                     {
-                        update.Offset[i] = ch.OffsetNs;
+                        update.Offset[i] = ch.OffsetNs * 1000f;
                     }
                     if (ch.HasDeadTimePs)
                     {

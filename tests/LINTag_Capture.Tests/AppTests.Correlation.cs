@@ -25,6 +25,10 @@ public partial class AppTests
         Assert.Equal(1_000_000u, Correlator.HistogramLength);
         Assert.ThrowsAny<FormatException>(() => Vm.SetHistogramLengthCommand.Execute("ten"));
         Assert.Equal(1_000_000u, Correlator.HistogramLength);
+        Vm.SetHistogramLengthCommand.Execute("-5n"); // past the UInt32 range: clipped, not refused
+        Assert.Equal(3_000u, Correlator.HistogramLength);
+        Vm.SetHistogramLengthCommand.Execute("5");
+        Assert.Equal(1_000_000u, Correlator.HistogramLength);
 
         Vm.SetHistogramLengthCommand.Execute("6n");
         Vm.DecrementHistogramLengthCommand.Execute(null);

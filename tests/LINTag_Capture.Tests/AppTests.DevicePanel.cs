@@ -30,6 +30,8 @@ public partial class AppTests
     {
         Session.WaitFor(() => Vm.DeviceState == TdcDeviceState.Connected && Reported != null);
         var ch = Vm.Channels[4];
+        // Before its first state a panel has nothing to flip: a toggle is let be.
+        new ChannelSettingsModel("5", 4).ToggleHizChannelCommand.Execute(null);
 
         ch.SetNewVoltageCommand.Execute("-450m");
         Session.WaitFor(() => Reported.ThresholdV[4] == -0.45f);

@@ -112,8 +112,10 @@ public partial class ChannelSettingsModel : ObservableObject
     public void ToggleHizChannel()
     {
         // Starts from the last reported settings and flips only this channel's entry, so every
-        // other field is sent back as the device reported it.
-        var settings = _lastSettings.Settings.Clone();
+        // other field is sent back as the device reported it. Before the first state nothing is sent.
+        var settings = _lastSettings.Settings?.Clone();
+        if (settings == null)
+            return;
         settings.NimNttl[(uint)Id] = !settings.NimNttl[(uint)Id];
         _client.Update(settings);
     }
@@ -121,7 +123,9 @@ public partial class ChannelSettingsModel : ObservableObject
     [RelayCommand]
     public void ToggleEnableRising()
     {
-        var settings = _lastSettings.Settings.Clone();
+        var settings = _lastSettings.Settings?.Clone();
+        if (settings == null)
+            return;
         settings.Supress[(uint)Id] = !settings.Supress[(uint)Id];
         _client.Update(settings);
     }
@@ -129,7 +133,9 @@ public partial class ChannelSettingsModel : ObservableObject
     [RelayCommand]
     public void ToggleEnableFalling()
     {
-        var settings = _lastSettings.Settings.Clone();
+        var settings = _lastSettings.Settings?.Clone();
+        if (settings == null)
+            return;
         settings.Supress[(uint)Id + 8] = !settings.Supress[(uint)Id + 8];
         _client.Update(settings);
     }
@@ -266,7 +272,9 @@ public partial class ChannelSettingsModel : ObservableObject
     [RelayCommand]
     public void ToggleProlongedDeadtime()
     {
-        var settings = _lastSettings.Settings.Clone();
+        var settings = _lastSettings.Settings?.Clone();
+        if (settings == null)
+            return;
         settings.ProlongedDeadTime[(uint)Id] = !settings.ProlongedDeadTime[(uint)Id];
         _client.Update(settings);
     }
@@ -292,7 +300,9 @@ public partial class ChannelSettingsModel : ObservableObject
     [RelayCommand]
     public void ToggleStaticCalibration()
     {
-        var settings = _lastSettings.Settings.Clone();
+        var settings = _lastSettings.Settings?.Clone();
+        if (settings == null)
+            return;
         settings.StaticCalibration[(uint)Id] = !settings.StaticCalibration[(uint)Id];
         _client.Update(settings);
     }

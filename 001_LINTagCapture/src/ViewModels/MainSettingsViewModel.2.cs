@@ -1,3 +1,4 @@
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using Dravario.Base;
@@ -46,18 +47,22 @@ public partial class MainSettingsViewModel : ViewModelBase
 
     private void ClientOnStatusReceived( object? sender, Dravario.Proto.DAQ.LINTagV1.State e )
     {
-        // Formats to two decimals, e.g. 80 becomes "80.00 MHz". "--" shows until the first state
-        // arrives.
-        TdcFrequency = $"{e.Telemetry.ClockFrequency:0.00} MHz";
-        // Each clock config maps to the same index that UpdateClockSource maps back, so these two
-        // switches must stay in step. An unknown config shows as index 0.
-        ClockSourceSelection = e.Telemetry.ClockConfig switch
+        // The bound properties are set on the UI thread, whichever thread raised the event.
+        Dispatcher.UIThread.Post( () =>
         {
-            ClockConfig.Internal => 0,
-            ClockConfig.External => 1,
-            ClockConfig.Bypass => 2,
-            _ => 0
-        };
+            // Formats to two decimals, e.g. 80 becomes "80.00 MHz". "--" shows until the first state
+            // arrives.
+            TdcFrequency = $"{e.Telemetry.ClockFrequency:0.00} MHz";
+            // Each clock config maps to the same index that UpdateClockSource maps back, so these two
+            // switches must stay in step. An unknown config shows as index 0.
+            ClockSourceSelection = e.Telemetry.ClockConfig switch
+            {
+                ClockConfig.Internal => 0,
+                ClockConfig.External => 1,
+                ClockConfig.Bypass => 2,
+                _ => 0
+            };
+        } );
     }
 
     public void UpdateClockSource( int index )

@@ -29,9 +29,9 @@ namespace LINTag_Capture.ViewModels
         {
             TdcFrequency = DeviceSettings.StandardFrequency.ToStringWithDot();
 
-            // Unless the stored external frequency is Ext50MHz, the combo shows index 2; otherwise
+            // When the stored external frequency is Ext50MHz, the combo shows index 2; otherwise
             // the index comes from the ClockSource enum value.
-            if (DeviceSettings.ExternalFrequency == FrequencyWhenExternal.Ext50MHz)
+            if (DeviceSettings.ExternalFrequency != FrequencyWhenExternal.Ext50MHz)
                 ClockSourceSelection = (int)DeviceSettings.ClockSource;
             else
                 ClockSourceSelection = 2;

@@ -421,7 +421,7 @@ public partial class MainViewModel : ViewModelBase
                 {
                     case true:
                         // The 0.1 offset keeps empty bins drawable on a log axis. The overlay
-                        // below uses +1.0 instead.
+                        // below is raised by the same 0.1.
                         newPlotItem.Points.Add(new Dravario.UI.Utils.Point(xVal[i], hVal[i] + 0.1));
                         break;
                     case false:
@@ -449,7 +449,7 @@ public partial class MainViewModel : ViewModelBase
             double fallingNs      = (FwhmAnalysis.FallingTime + 0.5 * dxS) * nsPerSec;
             double halfMaxY       = FwhmAnalysis.HalfMax;
             if (Yloghistogramm)
-                halfMaxY += 1.0;
+                halfMaxY += 0.1;
 
             var fwhmItem = new PlotItem
             {
@@ -729,9 +729,9 @@ public partial class MainViewModel : ViewModelBase
         }
 
         // The text is parsed as seconds with an SI prefix and scaled to picoseconds. For example,
-        // "10n" gives 10,000 ps.
-        var newHistLength = Convert.ToUInt32(
-            SIPrefixUnitStringToDouble.ParseSIPrefixUnitStringToDouble((string)newText, "") * 1E12);
+        // "10n" gives 10,000 ps; a negative or too large value is held to the UInt32 range first.
+        var newHistLength = Convert.ToUInt32(Math.Clamp(
+            SIPrefixUnitStringToDouble.ParseSIPrefixUnitStringToDouble((string)newText, "") * 1E12, 0, uint.MaxValue));
         _correlator.SetHistogramLengthPs(_clipHistogramLength(newHistLength));
         // The property takes the unclipped value, while the correlator gets the clipped one. The
         // next UI tick overwrites the property from the correlator.

@@ -302,7 +302,8 @@ public partial class MainViewModel : ViewModelBase
     [RelayCommand]
     public void DecrementHistogramLength()
     {
-        var newVal = _clipHistogramLength(_correlator.HistogramLength - 5000);
+        // HistogramLength is unsigned, so below 5000 the step goes to 0 instead of wrapping.
+        var newVal = _clipHistogramLength(_correlator.HistogramLength > 5000 ? _correlator.HistogramLength - 5000 : 0);
         _correlator.SetHistogramLengthPs(newVal);
         HistogramLengthPs = newVal;
     }
@@ -317,8 +318,8 @@ public partial class MainViewModel : ViewModelBase
     /// <summary>
     /// Parses an SI-prefixed text into seconds and scales it to picoseconds, so a text read as 5e-8
     /// gives 50000. The correlator gets the clipped value while the bound property gets the parsed
-    /// one, until the next render reads the correlator back. Convert.ToUInt32 rounds, and it throws
-    /// for negative or out-of-range results; a non-string argument fails the cast.
+    /// one, until the next render reads the correlator back. Negative or out-of-range results are
+    /// held to the UInt32 range before Convert.ToUInt32 rounds; a non-string argument fails the cast.
     /// </summary>
     [RelayCommand]
     public void SetHistogramLength(object newText)
@@ -328,7 +329,7 @@ public partial class MainViewModel : ViewModelBase
             return;
         }
         
-        var newHistogramLength = Convert.ToUInt32(SIPrefixUnitStringToDouble.ParseSIPrefixUnitStringToDouble((string)newText) * 1e12);
+        var newHistogramLength = Convert.ToUInt32(Math.Clamp(SIPrefixUnitStringToDouble.ParseSIPrefixUnitStringToDouble((string)newText) * 1e12, 0, uint.MaxValue));
         _correlator.SetHistogramLengthPs(_clipHistogramLength(newHistogramLength));
         HistogramLengthPs = newHistogramLength;
     }
@@ -629,9 +630,9 @@ public partial class MainViewModel : ViewModelBase
             // by half a bin so the line spans from bin edge to bin edge.
             double fwhmXLeftNs = (FwhmAnalysis.RisingTime - 0.5 * TimeBinningPicoseconds * 1e-12) * 1e9;
             double fwhmXRightNs = (FwhmAnalysis.FallingTime + 0.5 * TimeBinningPicoseconds * 1e-12) * 1e9;
-            // Level at half maximum, raised by one in log mode.
+            // Level at half maximum, raised by the same 0.1 as the points in log mode.
             double fwhmValue = FwhmAnalysis.HalfMax;
-            if (Yloghistogramm) fwhmValue += 1;
+            if (Yloghistogramm) fwhmValue += 0.1;
             PlotItem fwhmItem = new PlotItem
             {
                 Color = "#FF20E665",  // Green for the FWHM level
@@ -1042,7 +1043,7 @@ public partial class MainViewModel : ViewModelBase
         }
     }
     
-    [ObservableProperty] private ObservableCollection<string> _cps;
+    [ObservableProperty] private ObservableCollection<string> _cps = new(new string[8]);
     [ObservableProperty] private ObservableCollection<ChannelSettingsModel> _channels;
     [ObservableProperty] private int _startChannel;
     [ObservableProperty] private int _stopChannel;
