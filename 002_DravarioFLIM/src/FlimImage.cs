@@ -35,13 +35,18 @@ public class FlimImage<T>(ArraySegment<T>[,] data) where T : IComparable<T>, IEq
         {
             var buffer = segment.Array;
             // A negative result is the bitwise complement of the insertion point, so -a - 1 turns
-            // it into the index where min would go.
+            // it into the index where min would go. A repeated value gives any of its copies, so
+            // the index steps back to the first one.
             var a = Array.BinarySearch(buffer, segment.Offset, segment.Count, min);
             if (a < 0)
                 a = -a - 1;
+            while (a > segment.Offset && buffer[a - 1].Equals(min))
+                a--;
             var b = Array.BinarySearch(buffer, segment.Offset, segment.Count, max);
             if (b < 0)
                 b = -b - 1;
+            while (b > segment.Offset && buffer[b - 1].Equals(max))
+                b--;
 
             // Taking min and max of the two indices keeps the count non-negative even when min is
             // passed above max; the result is then an empty segment.

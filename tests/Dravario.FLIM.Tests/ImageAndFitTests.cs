@@ -19,6 +19,11 @@ public class ImageAndFitTests
         Assert.Equal(new[,] { { 5, 0 }, { 4, 8 } }, image.Median());
         Assert.Equal(new[,] { { 3, 0 }, { 1, 2 } }, image.Intensity);
         Assert.Equal(new[] { 5 }, image.SubRange(2, 9)[0, 0].ToArray());
+        // Repeated values at the bounds: all copies of min are kept, none of max.
+        var repeated = new FlimImageBuilder<int>(new[,] { { 7 } });
+        foreach (var v in new[] { 3, 1, 3, 3, 7, 7, 3 })
+            repeated.Fill(0, 0, v);
+        Assert.Equal(new[] { 3, 3, 3, 3 }, repeated.Build().SubRange(3, 7)[0, 0].ToArray());
         Assert.Equal(new[] { (0, 0), (1, 0), (1, 1) }, image.NonEmptyPixels);
     }
 

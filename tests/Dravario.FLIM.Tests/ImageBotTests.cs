@@ -24,7 +24,12 @@ public class ImageBotTests
         var hist = new XYHistBot();
         x.Link(hist.XPtr);
         y.Link(hist.YPtr);
-        new ForkyVar<int>(512).Link(hist.BinningRef);
+        var binning = new ForkyVar<int>(500);
+        binning.Link(hist.BinningRef);
+        await hist.RunAsync();
+        // 500 and 512 give the same 8 bins, but 500 leaves margins of 48.
+        Assert.Equal(48d, hist.BinAxis2D.Value.X.Min);
+        binning.Value = 512;
         await hist.RunAsync();
         Assert.Null(hist.Error.Value);
         var counts = hist.Counts.Span.ToArray();
@@ -59,11 +64,14 @@ public class ImageBotTests
         hist.Counts.Link(sub.CountsPtr);
         sort.Offsets.Link(sub.OffsetsPtr);
         sort.ZSorted.Link(sub.ZSortedPtr);
-        new ForkyVar<uint>(40).Link(sub.ZMinRef);
-        new ForkyVar<uint>(50).Link(sub.ZMaxRef);
+        new ForkyVar<uint>(30).Link(sub.ZMinRef);
+        new ForkyVar<uint>(45).Link(sub.ZMaxRef);
         await sub.RunAsync();
         Assert.Null(sub.Error.Value);
-        Assert.Equal((0, 1), (sub.Counts.Span[0], sub.Offsets.Span[0]));
+        // Per pixel the values from 30 up to 45 (absent bounds included): a count and an offset into ZSorted.
+        Assert.Equal((1, 0), (sub.Counts.Span[0], sub.Offsets.Span[0]));
+        Assert.Equal((1, 2), (sub.Counts.Span[5], sub.Offsets.Span[5]));
+        Assert.Equal((0, 4), (sub.Counts.Span[40], sub.Offsets.Span[40]));
     }
 
     [Fact]

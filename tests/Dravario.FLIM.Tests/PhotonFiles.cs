@@ -25,8 +25,8 @@ internal static class PhotonFiles
         var file = new H5File { ["photons"] = photons };
         if (tdc)
         {
-            file["start"] = new H5Group { ["time"] = dt.Select(d => 1000UL + d).ToArray() };
-            file["stop"] = new H5Group { ["time"] = dt.Select(_ => 1000UL).ToArray() };
+            file["start"] = new H5Group { ["time"] = dt.Select(_ => 1000UL).ToArray() };
+            file["stop"] = new H5Group { ["time"] = dt.Select(d => 1000UL + d).ToArray() };
         }
         else
         {

@@ -332,11 +332,11 @@ public class XYDeltaTReaderBot : ForkyBot
 
         if (hasTdc)
         {
-            // dt[i] = uint(start[i] – stop[i])
+            // dt[i] = uint(stop[i] – start[i]): the stop follows the start
             var start = _rdStart.Data.Value.Span;
             var stop = _rdStop.Data.Value.Span;
             for (int i = 0; i < outLength; i++)
-                destDelta[i] = (uint)(start[i] - stop[i]);
+                destDelta[i] = (uint)(stop[i] - start[i]);
         }
         else
         {
@@ -432,7 +432,7 @@ public class XYDeltaTReaderBot : ForkyBot
             var stops = reader.ReadT<ulong>(DsStopName, offs, items);
             dtData = new uint[items];
             for (int i = 0; i < items; i++)
-                dtData[i] = (uint)(starts[i] - stops[i]);
+                dtData[i] = (uint)(stops[i] - starts[i]);
         }
         else
         {

@@ -220,9 +220,9 @@ namespace Dravario.FLIM.Bots
                 var stop = _rdStop.Data.Value.Span;
                 for (int i = 0; i < nphot; ++i)
                 {
-                    // Arrival time is start minus stop; the cast keeps the low 32 bits of the
-                    // 64-bit difference.
-                    deltaT[i] = (uint)(start[i] - stop[i]);
+                    // Arrival time is stop minus start, since the stop follows the start; the cast
+                    // keeps the low 32 bits of the 64-bit difference.
+                    deltaT[i] = (uint)(stop[i] - start[i]);
                 }
             }
             else

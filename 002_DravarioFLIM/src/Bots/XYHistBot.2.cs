@@ -65,9 +65,9 @@ public class XYHistBot : ForkyBot
         sel = Math.Min(sel, MaxBinning);
         var binAxis = _binning2axis[sel];
 
-        // A new 2D axis is built only when the bin count changes, so unchanged settings keep the
-        // same instance.
-        if (BinAxis2D.Value == null || BinAxis2D.Value.X.Bins != binAxis.Bins)
+        // A new 2D axis is built only when the binning's axis changes, so unchanged settings keep
+        // the same instance.
+        if (BinAxis2D.Value == null || BinAxis2D.Value.X != binAxis)
             BinAxis2D.Value = new(binAxis);
 
         var ba = BinAxis2D.Value;
@@ -83,8 +83,8 @@ public class XYHistBot : ForkyBot
         for (int i = 0; i < xs.Length; i++)
         {
             int bin = ba.FindValidBin(xs[i], ys[i]);
-            // Only positive indices are counted, so bin 0 never accumulates hits here.
-            if (bin > 0) ++counts[bin];
+            // FindValidBin gives -1 outside the grid; bin 0 is the first pixel.
+            if (bin >= 0) ++counts[bin];
         }
 
         // stats

@@ -45,9 +45,9 @@ namespace Dravario.FLIM.Bots
             binning = Math.Max(binning, 1);
             binning = Math.Min(binning, MaxBinning);
             var binX = _binning2axis[binning];
-            // A new axis object is made only when the bin count changes; otherwise the existing
-            // one is kept.
-            if (BinAxis2D.Value is null || BinAxis2D.Value.X.Bins != binX.Bins)
+            // A new axis object is made only when the binning's axis changes (500 and 512 give
+            // the same bin count with other margins); otherwise the existing one is kept.
+            if (BinAxis2D.Value is null || BinAxis2D.Value.X != binX)
             {
                 BinAxis2D.Value = new(binX);
             }

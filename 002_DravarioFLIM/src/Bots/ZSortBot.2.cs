@@ -58,8 +58,8 @@ public class ZSortBot : ForkyBot
 		for (int n = 0; n < x.Length; n++)
 		{
 			int xy = axis.FindValidBin(x[n], y[n]);
-			// Only photons with a bin index above zero are placed.
-			if (xy > 0)
+			// Photons outside the grid (-1) are not placed; bin 0 is the first pixel.
+			if (xy >= 0)
 			{
 				// Offsets point past the end of each bin, step back before writing
 				offsets[xy]--;

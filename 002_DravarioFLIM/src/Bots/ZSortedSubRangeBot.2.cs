@@ -44,10 +44,14 @@ public class ZSortedSubRangeBot() : ForkyBot
 			chunk =>
 			{
 				var c = chunk.Span;
-				// A negative BinarySearch result is the bitwise complement of the insertion point,
-				// so ranges are only direct indices when both bounds occur exactly.
+				// A negative BinarySearch result is the bitwise complement of the insertion point, and
+				// a repeated value gives any of its copies: both become the first index not below it.
 				var zsminix = c.BinarySearch(zsmin);
 				var zsmaxix = c.BinarySearch(zsmax);
+				if (zsminix < 0) zsminix = ~zsminix;
+				while (zsminix > 0 && c[zsminix - 1] == zsmin) zsminix--;
+				if (zsmaxix < 0) zsmaxix = ~zsmaxix;
+				while (zsmaxix > 0 && c[zsmaxix - 1] == zsmax) zsmaxix--;
 				// Min/Max keeps the pair ordered even if ZMin is larger than ZMax.
 				return ( Math.Min(zsminix, zsmaxix), Math.Max(zsminix, zsmaxix) );
 			}
@@ -56,7 +60,7 @@ public class ZSortedSubRangeBot() : ForkyBot
 		// Run!
 		await _funcBot.RunAsync(cancellationToken);
 
-		// Copy the result
+		// Copy the result as the sub-range's length and its start in ZSorted
 		var length = _funcBot.Result.Length;
 		this.Counts.Rent(length);
 		this.Offsets.Rent(length);
@@ -64,10 +68,11 @@ public class ZSortedSubRangeBot() : ForkyBot
 		var counts = this.Counts.Span;
 		var offsets = this.Offsets.Span;
 		var r = _funcBot.Result.Span;
+		var chunkOffsets = this.OffsetsPtr.Span;
 
 		for (var i=0; i<length; i++)
 		{
-			(counts[i], offsets[i]) = r[i];
+			(counts[i], offsets[i]) = (r[i].b - r[i].a, chunkOffsets[i] + r[i].a);
 		}
 	}
 }

@@ -1,8 +1,8 @@
 /*
  * Finds, for every chunk of a sorted uint sequence, where two bound values fall by binary search.
- * The per-chunk search is handed to an inner ZSortedFuncBot, and each result pair is then copied
- * into two int buffers. A run relinks the inner bot's inputs first, then awaits it, then fills the
- * buffers.
+ * The per-chunk search is handed to an inner ZSortedFuncBot, and each result pair is then turned
+ * into a count and an offset into the sorted sequence. A run relinks the inner bot's inputs first,
+ * then awaits it, then fills the buffers.
  */
 using System;
 using System.Diagnostics.CodeAnalysis;
@@ -37,11 +37,16 @@ public class ZSortedSubRangeBot : ForkyBot
                 var span = chunk.Span;
                 var i1 = span.BinarySearch(min);
                 var i2 = span.BinarySearch(max);
+                // An absent value yields BinarySearch's negative complement of its insertion index,
+                // and a repeated one any of its copies: both become the index of the first value
+                // not below the bound.
+                if (i1 < 0) i1 = ~i1;
+                while (i1 > 0 && span[i1 - 1] == min) i1--;
+                if (i2 < 0) i2 = ~i2;
+                while (i2 > 0 && span[i2 - 1] == max) i2--;
 
                 // Ordering the two indices makes the pair independent of which bound is larger:
-                // with chunk [10,20,30,40], min 40 and max 20 give 3 and 1, returned as (1, 3). An
-                // absent value yields BinarySearch's negative complement of its insertion index,
-                // which is passed on unchanged.
+                // with chunk [10,20,30,40], min 40 and max 20 give 3 and 1, returned as (1, 3).
                 return (Math.Min(i1, i2), Math.Max(i1, i2));
             }).Link(_funcBot.FuncRef);
 
@@ -54,6 +59,7 @@ public class ZSortedSubRangeBot : ForkyBot
         var counts = Counts.Span;
         var offsets = Offsets.Span;
         var subRanges = _funcBot.Result.Span;
+        var chunkOffsets = OffsetsPtr.Span;
 
         for (var i = 0; i < length; i++)
         {
@@ -61,9 +67,10 @@ public class ZSortedSubRangeBot : ForkyBot
             ref var offset = ref offsets[i];
             var subRange = subRanges[i];
 
-            // The lower index goes to Counts and the higher to Offsets, one entry per chunk.
-            count = subRange.Item1;
-            offset = subRange.Item2;
+            // Counts gets the sub-range's length and Offsets its start in the sorted sequence, one
+            // entry per chunk.
+            count = subRange.Item2 - subRange.Item1;
+            offset = chunkOffsets[i] + subRange.Item1;
         }
     }
 
