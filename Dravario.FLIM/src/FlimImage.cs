@@ -29,9 +29,9 @@ public class FlimImage<T>(ArraySegment<T>[,] data) where T : IComparable<T>, IEq
     /// </summary>
     public FlimImage<T> SubRange(T min, T max, ParallelOptions? parallelOptions = null)
     {
-        return Select(UnionSelector, parallelOptions);
+        return Select(SubRangeSelector, parallelOptions);
 
-        ArraySegment<T> UnionSelector(ArraySegment<T> segment)
+        ArraySegment<T> SubRangeSelector(ArraySegment<T> segment)
         {
             var buffer = segment.Array;
             // A negative result is the bitwise complement of the insertion point, so -a - 1 turns
@@ -50,10 +50,10 @@ public class FlimImage<T>(ArraySegment<T>[,] data) where T : IComparable<T>, IEq
 
             // Taking min and max of the two indices keeps the count non-negative even when min is
             // passed above max; the result is then an empty segment.
-            var k = Math.Min(a, b);
-            var n = Math.Max(a, b);
+            var start = Math.Min(a, b);
+            var end = Math.Max(a, b);
             // The new segment shares the same backing array, so no photon values are copied.
-            return new ArraySegment<T>(buffer, k, n - k);
+            return new ArraySegment<T>(buffer, start, end - start);
         }
     }
     
@@ -184,7 +184,7 @@ public class FlimImageBuilder<T> where T:IComparable<T>, IEquatable<T>
     {
         // Caps the size of each shared array to 84988 bytes worth of elements, e.g. 21247 ints. A
         // single pixel above the cap still gets its own larger chunk.
-        var maxCunk = 84988/Marshal.SizeOf<T>();
+        var maxChunk = 84988/Marshal.SizeOf<T>();
         var total = 0;
         var first = 0;
         var len = 0;
@@ -193,7 +193,7 @@ public class FlimImageBuilder<T> where T:IComparable<T>, IEquatable<T>
             var intensity = pixels[i].Intensity;
             // Starts a new chunk before the current pixel once adding it would exceed the cap; the
             // first pixel may yield an empty leading chunk.
-            if (total + intensity > maxCunk)
+            if (total + intensity > maxChunk)
             {
                 yield return (total, first, len);
                 total = 0;

@@ -49,15 +49,15 @@ public class DecayHistogramBot : ForkyBot
         if (dt.Length == 0)
             return 256;
 
-        Span<long> tmp = stackalloc long[1024];
-        tmp.Clear();
+        Span<long> coarseHist = stackalloc long[1024];
+        coarseHist.Clear();
 
         for (var i = 0; i < dt.Length; i++)
         {
             // Coarse bins of 64 channels each; everything at or above channel 65472 lands in the
             // last of the 1024 bins.
             var idx = (int)Math.Min(1023, dt[i] >> 6);
-            tmp[idx]++;
+            coarseHist[idx]++;
         }
 
         // Truncates, so with 1000 events the target is 999, and with a single event it is 0 and
@@ -67,7 +67,7 @@ public class DecayHistogramBot : ForkyBot
         var bin = 1023;
         for (var j = 0; j < 1024; j++)
         {
-            cum += tmp[j];
+            cum += coarseHist[j];
             if (cum < target) continue;
             bin = j;
             break;

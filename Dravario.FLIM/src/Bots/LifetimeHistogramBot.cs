@@ -59,8 +59,8 @@ public class LifetimeHistogramBot : ForkyBot
     /// </summary>
     internal static int RobustMaxChannel(ReadOnlySpan<double> life, ReadOnlySpan<int> counts, int n)
     {
-        Span<long> cumHist = stackalloc long[1024];
-        cumHist.Clear();
+        Span<long> coarseHist = stackalloc long[1024];
+        coarseHist.Clear();
         var counted = 0L;
 
         for (var i = 0; i < n; i++)
@@ -70,7 +70,7 @@ public class LifetimeHistogramBot : ForkyBot
 
             var lt = (int)Math.Clamp(life[i], 0, 65535);
             var idx = Math.Min(1023, lt >> 6);
-            cumHist[idx] += counts[i];
+            coarseHist[idx] += counts[i];
             counted += counts[i];
         }
 
@@ -85,7 +85,7 @@ public class LifetimeHistogramBot : ForkyBot
         var bin = 1023;
         for (var i = 0; i < 1024; i++)
         {
-            cum += cumHist[i];
+            cum += coarseHist[i];
             if (cum < target) continue;
             bin = i;
             break;

@@ -261,19 +261,18 @@ public class XYDeltaTReaderBot : ForkyBot
         s = tmp;
 
         long maxXY = datasets[_v.DsX].Items;
-        // This bound is taken from the Y dataset despite its name.
-        long maxTac = datasets[_v.DsY].Items;
+        long maxY = datasets[_v.DsY].Items;
 
         if (hasTdc)
         {
             long maxStart = datasets[_v.DsStart].Items;
             long maxStop  = datasets[_v.DsStop].Items;
-            (s, e) = MinRange((s, e), (0, maxXY), (0, maxTac), (0, maxStart), (0, maxStop));
+            (s, e) = MinRange((s, e), (0, maxXY), (0, maxY), (0, maxStart), (0, maxStop));
         }
         else
         {
             long maxDt = datasets[_v.DsDt].Items;
-            (s, e) = MinRange((s, e), (0, maxXY), (0, maxTac), (0, maxDt));
+            (s, e) = MinRange((s, e), (0, maxXY), (0, maxY), (0, maxDt));
         }
 
         // MinRange returns (-1, -1) on an empty intersection, which also gives zero items here.
@@ -283,25 +282,25 @@ public class XYDeltaTReaderBot : ForkyBot
         _v.Offset = items == 0 ? 0 : s;
         _v.ItemsXY = items;
 
-        ForkyGraph grid = new ForkyGraph(_drain, _rdX, _rdY);
+        ForkyGraph graph = new ForkyGraph(_drain, _rdX, _rdY);
         if (hasTdc)
         {
             _v.ItemsTdc = items;
             _v.ItemsTac = 0;
-            grid.Add(_rdStart, _rdStop);
+            graph.Add(_rdStart, _rdStop);
         }
         else
         {
             _v.ItemsTdc = 0;
             _v.ItemsTac = items;
-            grid.Add(_rdDt);
+            graph.Add(_rdDt);
         }
 
         // The plain fields only reach the linked read bots once they are pushed into their vars
         // here.
         _v.UpdateForkyVars();
 
-        await grid.Execute(cancellationToken);
+        await graph.Execute(cancellationToken);
 
         var errors = new List<Exception>();
         // All five bots are checked; the unused ones had no file reader linked and are expected to
@@ -405,38 +404,37 @@ public class XYDeltaTReaderBot : ForkyBot
         e = Math.Max(s, e); s = tmp;
 
         long maxXY = ds[DsXName].Items;
-        long maxTac = ds[DsYName].Items;
+        long maxY = ds[DsYName].Items;
 
         if (hasTdc)
         {
-            (s, e) = MinRange((s, e), (0, maxXY), (0, maxTac),
+            (s, e) = MinRange((s, e), (0, maxXY), (0, maxY),
                                (0, ds[DsStartName].Items), (0, ds[DsStopName].Items));
         }
         else
         {
-            (s, e) = MinRange((s, e), (0, maxXY), (0, maxTac), (0, ds[DsDtName].Items));
+            (s, e) = MinRange((s, e), (0, maxXY), (0, maxY), (0, ds[DsDtName].Items));
         }
 
         int items = (int)(e - s);
         // An empty or inverted range still reports the clamped window in milliseconds.
         if (items <= 0) return new FrameData([], [], [], msA, msB - msA);
 
-        long offs = s;
-        var xData = reader.ReadT<ushort>(DsXName, offs, items);
-        var yData = reader.ReadT<ushort>(DsYName, offs, items);
+        var xData = reader.ReadT<ushort>(DsXName, s, items);
+        var yData = reader.ReadT<ushort>(DsYName, s, items);
 
         uint[] dtData;
         if (hasTdc)
         {
-            var starts = reader.ReadT<ulong>(DsStartName, offs, items);
-            var stops = reader.ReadT<ulong>(DsStopName, offs, items);
+            var starts = reader.ReadT<ulong>(DsStartName, s, items);
+            var stops = reader.ReadT<ulong>(DsStopName, s, items);
             dtData = new uint[items];
             for (int i = 0; i < items; i++)
                 dtData[i] = (uint)(stops[i] - starts[i]);
         }
         else
         {
-            var dtRaw = reader.ReadT<ushort>(DsDtName, offs, items);
+            var dtRaw = reader.ReadT<ushort>(DsDtName, s, items);
             dtData = new uint[items];
             for (int i = 0; i < items; i++)
                 dtData[i] = dtRaw[i];
@@ -452,12 +450,12 @@ public class XYDeltaTReaderBot : ForkyBot
         params ValueTuple<long, long>[] ranges)
     {
         (long l, long r) = ranges[0];
-        foreach (var (tmp1, tmp2) in ranges)
+        foreach (var (a, b) in ranges)
         {
-            var t = Math.Min(tmp1, tmp2);
-            var e = Math.Max(tmp1, tmp2);
-            l = Math.Max(l, t);
-            r = Math.Min(r, e);
+            var lo = Math.Min(a, b);
+            var hi = Math.Max(a, b);
+            l = Math.Max(l, lo);
+            r = Math.Min(r, hi);
         }
         // (-1, -1) marks no overlap; touching ranges give an empty range with l == r.
         return l <= r ? (l, r) : (-1, -1);

@@ -44,12 +44,12 @@ namespace Dravario.FLIM.Bots
             // Binning is clamped to 1..512, so the dictionary lookup always finds an entry.
             binning = Math.Max(binning, 1);
             binning = Math.Min(binning, MaxBinning);
-            var binX = _binning2axis[binning];
+            var axisX = _binning2axis[binning];
             // A new axis object is made only when the binning's axis changes (500 and 512 give
             // the same bin count with other margins); otherwise the existing one is kept.
-            if (BinAxis2D.Value is null || BinAxis2D.Value.X != binX)
+            if (BinAxis2D.Value is null || BinAxis2D.Value.X != axisX)
             {
-                BinAxis2D.Value = new(binX);
+                BinAxis2D.Value = new(axisX);
             }
 
             var binAxis = BinAxis2D.Value;
@@ -123,10 +123,10 @@ namespace Dravario.FLIM.Bots
         {
             for (int i = 1; i <= MaxBinning; i++)
             {
-                var x = CalculateBinAxis(i, StoredBins);
+                var axis = CalculateBinAxis(i, StoredBins);
                 if (!_binning2axis.ContainsKey(i))
                 {
-                    _binning2axis[i] = x;
+                    _binning2axis[i] = axis;
                 }
             }
         }
