@@ -35,7 +35,7 @@ public partial class App : Application
             _config = new LinTagCaptureConfiguration();
             try
             {
-                _config.InterpolateFromConfigJSON();
+                _config.OverlayFromConfigJSON();
             }
             catch (Exception ex)
             {

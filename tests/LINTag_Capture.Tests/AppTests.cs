@@ -130,7 +130,7 @@ public partial class AppTests
         Dispatcher.UIThread.RunJobs();
 
         var config = new LinTagCaptureConfiguration();
-        config.InterpolateFromConfigJSON();
+        config.OverlayFromConfigJSON();
         Assert.Equal(3, config.initialStopChannel);
         Assert.Equal(-0.25f, config.initialThresholds[2]);
         Assert.Equal($"http://127.0.0.1:{Session.DevicePort}/", config.defaultDeviceUri);

@@ -40,7 +40,7 @@ public class ConfigurationTests
         File.WriteAllText(Session.ConfigPath,
             """{ "initialThresholds": [1, 1, 1, 1, 1, 1, 1], "initialDeadtimePs": [5,5,5,5,5,5,5,5,5], "initialDivider": [3,3,3,3,3,3,3,3] }""");
         var config = new LinTagCaptureConfiguration();
-        config.InterpolateFromConfigJSON();
+        config.OverlayFromConfigJSON();
         Assert.Equal(new LinTagCaptureConfiguration().initialThresholds, config.initialThresholds);
         Assert.Equal(new uint[8], config.initialDeadtimePs);
         Assert.Equal(3u, config.initialDivider[0]);

@@ -21,7 +21,7 @@ public class LinTagCaptureConfiguration
     /// this object's members with "JSON values overwrite the initialized ones" behavior. If the file is not found
     /// nothing is done
     /// </summary>
-    public void InterpolateFromConfigJSON ()
+    public void OverlayFromConfigJSON ()
     {
         var configFileName = ConfigFileSearch.Find( SearchNames, null, 4 );
         // No file found: every field keeps its default and nothing is validated.

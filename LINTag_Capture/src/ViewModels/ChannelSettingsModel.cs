@@ -22,7 +22,7 @@ public partial class ChannelSettingsModel : ObservableObject
     /// Holds the last state the device reported, so toggle commands flip the device's value rather
     /// than this panel's copy.
     /// </summary>
-    private State _lastSettings = new();
+    private State _lastState = new();
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(NameString)), NotifyPropertyChangedFor(nameof(LongNameString))]
     private string _name;
@@ -83,7 +83,7 @@ public partial class ChannelSettingsModel : ObservableObject
 
     private void ClientOnStatusReceivedImpl(Dravario.Proto.DAQ.LINTagV1.State e)
     {
-        _lastSettings = e;
+        _lastState = e;
 
         ThresholdValue = e.Settings.ThresholdV[(uint)Id];
         Hiz = !e.Settings.NimNttl[(uint)Id];
@@ -113,7 +113,7 @@ public partial class ChannelSettingsModel : ObservableObject
     {
         // Starts from the last reported settings and flips only this channel's entry, so every
         // other field is sent back as the device reported it. Before the first state nothing is sent.
-        var settings = _lastSettings.Settings?.Clone();
+        var settings = _lastState.Settings?.Clone();
         if (settings == null)
             return;
         settings.NimNttl[(uint)Id] = !settings.NimNttl[(uint)Id];
@@ -123,7 +123,7 @@ public partial class ChannelSettingsModel : ObservableObject
     [RelayCommand]
     public void ToggleEnableRising()
     {
-        var settings = _lastSettings.Settings?.Clone();
+        var settings = _lastState.Settings?.Clone();
         if (settings == null)
             return;
         settings.Supress[(uint)Id] = !settings.Supress[(uint)Id];
@@ -133,7 +133,7 @@ public partial class ChannelSettingsModel : ObservableObject
     [RelayCommand]
     public void ToggleEnableFalling()
     {
-        var settings = _lastSettings.Settings?.Clone();
+        var settings = _lastState.Settings?.Clone();
         if (settings == null)
             return;
         settings.Supress[(uint)Id + 8] = !settings.Supress[(uint)Id + 8];
@@ -246,7 +246,7 @@ public partial class ChannelSettingsModel : ObservableObject
     {
         var settings = new Settings();
         // Clamps at zero, because subtracting 100 from a smaller uint would wrap to a huge value.
-        var newDeadtime = (uint)(DeadtimePs >= 100 ? DeadtimePs - 100 : 0);
+        var newDeadtime = DeadtimePs >= 100 ? DeadtimePs - 100 : 0;
         DeadtimePs = newDeadtime;
         settings.DeadTimePs[(uint)Id] = newDeadtime;
         _client.Update(settings);
@@ -272,7 +272,7 @@ public partial class ChannelSettingsModel : ObservableObject
     [RelayCommand]
     public void ToggleProlongedDeadtime()
     {
-        var settings = _lastSettings.Settings?.Clone();
+        var settings = _lastState.Settings?.Clone();
         if (settings == null)
             return;
         settings.ProlongedDeadTime[(uint)Id] = !settings.ProlongedDeadTime[(uint)Id];
@@ -287,7 +287,7 @@ public partial class ChannelSettingsModel : ObservableObject
     [RelayCommand]
     public void ToggleGateReference()
     {
-        var gate = _lastSettings.Settings?.Gate?.Clone();
+        var gate = _lastState.Settings?.Gate?.Clone();
         if (gate == null)
             return;
         // The reference counts as on only when both bits are set. Toggling then clears both or
@@ -300,7 +300,7 @@ public partial class ChannelSettingsModel : ObservableObject
     [RelayCommand]
     public void ToggleStaticCalibration()
     {
-        var settings = _lastSettings.Settings?.Clone();
+        var settings = _lastState.Settings?.Clone();
         if (settings == null)
             return;
         settings.StaticCalibration[(uint)Id] = !settings.StaticCalibration[(uint)Id];

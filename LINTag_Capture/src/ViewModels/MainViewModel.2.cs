@@ -85,15 +85,15 @@ public partial class MainViewModel : ViewModelBase
         // it is the inverse of the enable flag.
         for (uint i = 0; i < 8; i++)
         {
-            defaultSettings.ThresholdV[i] = _config.initialThresholds[(int)i];
-            defaultSettings.NimNttl[i] = _config.initialFiftyOhmTermination[(int)i];
-            defaultSettings.Supress[i] = !_config.initialRisingSlopes[(int)i];
-            defaultSettings.Supress[i + 8] = !_config.initialFallingSlopes[(int)i];
-            defaultSettings.Divider[i] = (uint)_config.initialDivider[(int)i];
-            defaultSettings.Offset[i] = _config.initialOffsetNs[(int)i];
-            defaultSettings.DeadTimePs[i] = _config.initialDeadtimePs[(int)i];
-            defaultSettings.ProlongedDeadTime[i] = _config.initialProlongedDeadtime[(int)i];
-            defaultSettings.StaticCalibration[i] = _config.initialStaticCalibration[(int)i];
+            defaultSettings.ThresholdV[i] = _config.initialThresholds[i];
+            defaultSettings.NimNttl[i] = _config.initialFiftyOhmTermination[i];
+            defaultSettings.Supress[i] = !_config.initialRisingSlopes[i];
+            defaultSettings.Supress[i + 8] = !_config.initialFallingSlopes[i];
+            defaultSettings.Divider[i] = _config.initialDivider[i];
+            defaultSettings.Offset[i] = _config.initialOffsetNs[i];
+            defaultSettings.DeadTimePs[i] = _config.initialDeadtimePs[i];
+            defaultSettings.ProlongedDeadTime[i] = _config.initialProlongedDeadtime[i];
+            defaultSettings.StaticCalibration[i] = _config.initialStaticCalibration[i];
         }
         // Settings are sent once at startup, before any connection state is known.
         _client.Update(defaultSettings);
@@ -175,19 +175,18 @@ public partial class MainViewModel : ViewModelBase
         DeviceStatus = e;
         DeviceSerial = "Serial: " + e.Profile.SerialNumber;
         DeviceTemp = $"FPGA Temperature: {e.Telemetry.FpgaTemperature:0.00} °C";
-        var tempValues = new string[8];
+        var cpsTexts = new string[8];
         for (uint i = 0; i < Cps.Count; i++)
         {
             // Telemetry counts are shown in thousands with two decimals. For example, 12345 counts
             // becomes "12.35".
-            var tempValue = e.Telemetry.Cps[i] / 1000.0;
-            var val = $"{tempValue:0.00}";
-            tempValues[i] = val;
+            var kiloCounts = e.Telemetry.Cps[i] / 1000.0;
+            cpsTexts[i] = $"{kiloCounts:0.00}";
         }
 
         // A new collection is assigned instead of editing items in place, so the whole CPS list
         // raises one property change.
-        Cps = new ObservableCollection<string>(tempValues);
+        Cps = new ObservableCollection<string>(cpsTexts);
 
         // The gate is optional in the reported settings. Without it, gate controls report
         // unavailable and SendGate does nothing.
@@ -738,10 +737,10 @@ public partial class MainViewModel : ViewModelBase
         HistogramLengthPs = newHistLength;
     }
 
-    public void SetCorrelatorMode(System.Type NewCorrelatorType)
+    public void SetCorrelatorMode(System.Type newCorrelatorType)
     {
-        _correlator.SetCorrelatorType(NewCorrelatorType);
-        CorrelatorType = NewCorrelatorType;
+        _correlator.SetCorrelatorType(newCorrelatorType);
+        CorrelatorType = newCorrelatorType;
     }
 
     [ObservableProperty] private string _decodingEnqueued;
@@ -867,13 +866,13 @@ public partial class MainViewModel : ViewModelBase
         DeviceState = TdcDeviceState.Disconnected;
         DeviceSerial = "Serial: --";
         DeviceTemp = "FPGA Temperature: --";
-        var tempValues = new string[8];
+        var cpsTexts = new string[8];
         for (var i = 0; i < Cps.Count; i++)
         {
-            tempValues[i]= "0.00";
+            cpsTexts[i]= "0.00";
         }
 
-        Cps = new ObservableCollection<string>(tempValues);
+        Cps = new ObservableCollection<string>(cpsTexts);
     }
 
     [ObservableProperty]
@@ -971,7 +970,7 @@ public partial class MainViewModel : ViewModelBase
     private void AddStopOffset(int delta)
     {
         // The offset is in picoseconds and changes by 1 ns per step.
-        _correlator.StopOffsetPs += (int)delta;
+        _correlator.StopOffsetPs += delta;
         StopOffsetText           =  FormatOffsetPs(_correlator.StopOffsetPs);
     }
 

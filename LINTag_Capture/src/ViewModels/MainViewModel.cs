@@ -365,10 +365,10 @@ public partial class MainViewModel : ViewModelBase
         }
     }
 
-    public void SetCorrelatorMode(Type NewCorrelatorType)
+    public void SetCorrelatorMode(Type newCorrelatorType)
     {
-        _correlator.SetCorrelatorType(NewCorrelatorType);
-        CorrelatorType = NewCorrelatorType;
+        _correlator.SetCorrelatorType(newCorrelatorType);
+        CorrelatorType = newCorrelatorType;
     }
 
     /// <summary>
@@ -800,15 +800,15 @@ public partial class MainViewModel : ViewModelBase
         Settings mySettings = new Settings();
         for (uint i = 0; i < 8; ++i)
         {
-            mySettings.ThresholdV[i] = _config.initialThresholds[(int)i];
-            mySettings.NimNttl[i] = _config.initialFiftyOhmTermination[(int)i];
-            mySettings.Supress[i] = !_config.initialRisingSlopes[(int)i];
-            mySettings.Supress[i + 8] = !_config.initialFallingSlopes[(int)i];
-            mySettings.Divider[i] = _config.initialDivider[(int)i];
-            mySettings.Offset[i] = _config.initialOffsetNs[(int)i];
-            mySettings.DeadTimePs[i] = _config.initialDeadtimePs[(int)i];
-            mySettings.ProlongedDeadTime[i] = _config.initialProlongedDeadtime[(int)i];
-            mySettings.StaticCalibration[i] = _config.initialStaticCalibration[(int)i];
+            mySettings.ThresholdV[i] = _config.initialThresholds[i];
+            mySettings.NimNttl[i] = _config.initialFiftyOhmTermination[i];
+            mySettings.Supress[i] = !_config.initialRisingSlopes[i];
+            mySettings.Supress[i + 8] = !_config.initialFallingSlopes[i];
+            mySettings.Divider[i] = _config.initialDivider[i];
+            mySettings.Offset[i] = _config.initialOffsetNs[i];
+            mySettings.DeadTimePs[i] = _config.initialDeadtimePs[i];
+            mySettings.ProlongedDeadTime[i] = _config.initialProlongedDeadtime[i];
+            mySettings.StaticCalibration[i] = _config.initialStaticCalibration[i];
         }
         _client.Update(mySettings);
         
